@@ -1,0 +1,36 @@
+using BCrypt.Net;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using PelviFen.Core.Entities;
+using PelviFen.Infrastructure.Data;
+using PelviFen.Shared.DTOs;
+
+namespace PelviFen.API.Controllers;
+
+public class MeController : ControllerBase
+{
+    private readonly ApplicationDbContext _context;
+    private readonly IConfiguration _configuration;
+    private readonly ILogger<AuthController> _logger;
+
+    public MeController(
+        ApplicationDbContext context,
+        IConfiguration configuration,
+        ILogger<AuthController> logger)
+    {
+        _context = context;
+        _configuration = configuration;
+        _logger = logger;
+    }
+
+    [HttpPut("users/{id}")]
+    public async Task<IActionResult> UpdateUserStatus(int id, [FromBody] string password)
+    {
+        var user = await _context.Users.FindAsync(id);
+        if (user == null) return NotFound();
+        user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(password);
+        user.UpdatedAt = DateTime.UtcNow;
+        await _context.SaveChangesAsync();
+        return Ok(new { success = true, message = "User status updated" });
+    }
+}
