@@ -215,7 +215,7 @@ public class EventController : ControllerBase
     {
         // Only approved photos are listed. An unknown event id returns an empty page, not 404.
         var photos = await _context.Photos
-            .Where(p => p.EventId == id && p.ApprovalStatus == PhotoApprovalStatus.Approved)
+            .Where(p => p.EventId == id && p.ApprovalStatus == ApprovalStatus.Approved)
             .OrderByDescending(p => p.UploadedAt)
             .Skip((page - 1) * pageSize)
             .Take(pageSize)
@@ -234,7 +234,7 @@ public class EventController : ControllerBase
 
         // Uses the same filter as the page query so total and totalPages match the listed photos.
         var total = await _context.Photos
-            .CountAsync(p => p.EventId == id && p.ApprovalStatus == PhotoApprovalStatus.Approved);
+            .CountAsync(p => p.EventId == id && p.ApprovalStatus == ApprovalStatus.Approved);
 
         return Ok(new
         {

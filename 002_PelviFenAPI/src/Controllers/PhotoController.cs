@@ -5,6 +5,7 @@ using PelviFen.Infrastructure.Data;
 using PelviFen.Core.Entities;
 using PelviFen.Core.Interfaces;
 using PelviFen.API.Services;
+using PelviFen.Shared.DTOs;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
 
@@ -137,7 +138,7 @@ public class PhotoController : ControllerBase
                     await _processingService.QueuePhotoAsync(new ProcessingTask
                     {
                         PhotoId = photo.Id,
-                        TaskType = PelviFen.Shared.Enums.ProcessingTaskType.GenerateThumbnails, // Commence par les thumbnails
+                        TaskType = PelviFen.Shared.Enums.ProcessingTaskType.Full, // Commence par les thumbnails
                         Metadata = new Dictionary<string, object>
                         {
                             ["Priority"] = dto.Priority ?? "normal",
@@ -344,7 +345,7 @@ public class PhotoController : ControllerBase
             .Include(i => i.Order)
             .AnyAsync(i => i.PhotoId == id 
                 && i.Order.CustomerId == userId 
-                && i.Order.PaymentStatus == PelviFen.Shared.Enums.PaymentStatus.Paid);
+                && i.Order.PaymentStatus == PelviFen.Shared.Enums.PaymentStatus.Completed);
 
         if (!hasPurchased && !User.IsInRole("Admin"))
         {

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
+using Minio;
 using PelviFen.Infrastructure.Data;
 using PelviFen.Core.Interfaces;
 using PelviFen.Shared.Enums;
