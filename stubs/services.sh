@@ -41,4 +41,11 @@ if ! port_open 2525; then
   nohup python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:2525 >"$logs/smtp.log" 2>&1 &
 fi
 wait_port 2525
-echo "services: PostgreSQL 5432, Redis 6379, S3 9000, SMTP 2525 running (logs in $logs)"
+# Stand-ins for the AI face service and the PayNoi gateway (stubs/StandIns)
+if ! port_open 8000; then
+  dotnet build "$here/StandIns/StandIns.csproj" -nologo -v q >"$logs/standins-build.log" 2>&1 \
+    || { cat "$logs/standins-build.log"; exit 1; }
+  (cd "$here/StandIns" && nohup dotnet run --no-build >"$logs/standins.log" 2>&1 &)
+fi
+wait_port 8000
+echo "services: PostgreSQL 5432, Redis 6379, S3 9000, SMTP 2525, stand-ins 8000 running (logs in $logs)"

@@ -236,7 +236,7 @@ public class FaceSearchController : ControllerBase
                 searchId = searchId,
                 eventId = eventId,
                 imageBase64 = imageBase64,
-                callbackUrl = $"https://api.photo-service.example/api/face/search/{searchId}/results"
+                callbackUrl = $"{Request.Scheme}://{Request.Host}/api/face/search/{searchId}/results"
             };
 
             var json = System.Text.Json.JsonSerializer.Serialize(request);
@@ -246,7 +246,7 @@ public class FaceSearchController : ControllerBase
             _httpClient.DefaultRequestHeaders.Add("X-API-Key", "<API_TO_AI_SERVICE_KEY>");
 
             var response = await _httpClient.PostAsync(
-                "http://192.168.1.11:8000/api/face/search",
+                $"{HttpContext.RequestServices.GetRequiredService<IConfiguration>()["AiService:BaseUrl"]}/api/face/search",
                 content
             );
 

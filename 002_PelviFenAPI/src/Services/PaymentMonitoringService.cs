@@ -60,9 +60,9 @@ namespace PelviFen.API.Services
  //theo doi thanh toan
  var checkRequest = new 
  { 
-     method="check", 
+     @operator="check", 
      apikey=configuration["PayNoi:ApiKey"], 
-     transactionCode=payment.TransactionId 
+     trans_id=payment.TransactionId 
  };
  var response=await _httpClient.PostAsJsonAsync(configuration["PayNoi:BaseUrl"],checkRequest);
  if(response.IsSuccessStatusCode)

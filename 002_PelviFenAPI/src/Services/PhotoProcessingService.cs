@@ -120,15 +120,15 @@ namespace PelviFen.API.Services
  (300,300,"medium"),
  (800,600,"large")
  };
- // The same stream is uploaded for each size, so Position is reset after every upload to make the
- // next upload start at byte zero.
+ // Each size is resized from the one decoded original to fit its box, keeping the aspect ratio.
+ using var original=await Image.LoadAsync(originalStream);
  foreach(var (width,height,size) in sizes)
  {
  // The output path is built by swapping the "/original/" segment; if the path has no such segment,
  // every size targets the original path.
  var thumbnailPath=photo.FilePath.Replace("/original/",$"/thumbnails/{size}/");
- await storageService.UploadFileAsync(originalStream,thumbnailPath,"image/jpeg");
- originalStream.Position=0;
+ using var thumbnail=original.Clone(x=>x.Resize(new ResizeOptions{Size=new Size(width,height),Mode=ResizeMode.Max}));
+ await UploadJpegAsync(thumbnail,thumbnailPath,storageService);
  }
  photo.ThumbnailStatus=ProcessingStatus.Completed;
  await context.SaveChangesAsync();
@@ -150,9 +150,13 @@ namespace PelviFen.API.Services
  await context.SaveChangesAsync();
  // tai anh goc
  var originalStream=await storageService.GetFileStreamAsync(photo.FilePath);
+ using var image=await Image.LoadAsync(originalStream);
+ // A half-transparent white band across the middle fifth marks the preview.
+ using var band=new Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(image.Width,Math.Max(1,image.Height/5),Color.White);
+ image.Mutate(x=>x.DrawImage(band,new Point(0,image.Height*2/5),0.5f));
  // luu anh da them
  var watermarkedPath=photo.FilePath.Replace("/original/","/watermarked/");
- await storageService.UploadFileAsync(originalStream,watermarkedPath,"image/jpeg");
+ await UploadJpegAsync(image,watermarkedPath,storageService);
  photo.WatermarkStatus=ProcessingStatus.Completed;
  await context.SaveChangesAsync();
  _logger.LogInformation($"Added watermark to photo {photo.Id}");
@@ -164,6 +168,13 @@ namespace PelviFen.API.Services
  await context.SaveChangesAsync();
  throw;
  }
+ }
+ private static async Task UploadJpegAsync(Image image,string path,IStorageService storageService)
+ {
+ using var stream=new MemoryStream();
+ await image.SaveAsJpegAsync(stream,new JpegEncoder{Quality=85});
+ stream.Position=0;
+ await storageService.UploadFileAsync(stream,path,"image/jpeg");
  }
  private async Task QueueFaceDetection(Photo photo,ApplicationDbContext context)
  {
@@ -180,7 +191,7 @@ var request=new
  filePath=photo.FilePath,
  eventId=photo.EventId
  };
- var response=await httpClient.PostAsJsonAsync("http://face-detection.example:8000/api/photos/detect-faces",request);
+ var response=await httpClient.PostAsJsonAsync($"{_serviceProvider.GetRequiredService<IConfiguration>()["AiService:BaseUrl"]}/api/photos/detect-faces",request);
  if(response.IsSuccessStatusCode)
  {
  _logger.LogInformation($"Queued face detection for photo {photo.Id}");
