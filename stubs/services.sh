@@ -3,6 +3,8 @@
 # Safe to run twice: a server that already answers is left as it is.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
+# moto_server, boto3 and smtpd come with the machine image's Python (pyenv)
+[ -d /root/.pyenv/shims ] && PATH="/root/.pyenv/shims:$PATH"
 logs=${PELVIFEN_LOGS:-/tmp/pelvifen}
 mkdir -p "$logs"
 port_open() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }

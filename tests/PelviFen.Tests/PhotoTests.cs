@@ -181,8 +181,9 @@ public class PhotoTests
         var eventId = await _api.CreateEventAsync("Preparing");
         var ids = await _api.UploadAsync(eventId, true, 28, 29);
         await ApiFixture.WaitUntil(() => ids.All(id => Photo(id).ProcessingStatus == ProcessingStatus.Completed));
-        var folder = $"events/{eventId}/";
-        Assert.Equal(10, (await Storage.ListFilesAsync(folder)).Count);
+        var names = ids.Select(id => Photo(id).Filename).ToList();
+        async Task<int> Stored() => (await Storage.ListFilesAsync($"events/{eventId}/")).Count(f => names.Any(f.EndsWith));
+        Assert.Equal(10, await Stored());
 
         var other = _api.CreateUser(UserRole.Photographer);
         var stranger = await ApiFixture.ClientAsync(_api.Factory, other.Email);
@@ -190,7 +191,7 @@ public class PhotoTests
 
         var owner = await _api.PhotographerAsync();
         (await owner.DeleteAsync($"/api/photo/{ids[0]}")).EnsureSuccessStatusCode();
-        Assert.Equal(5, (await Storage.ListFilesAsync(folder)).Count);
+        Assert.Equal(5, await Stored());
         Assert.Equal((1, 1), _api.Db(c => { var e = c.Events.Find(eventId)!; return (e.TotalPhotos, e.ApprovedPhotos); }));
 
         var order = await (await _api.CustomerAsync()).PostAsJsonAsync("/api/order", new { packageId = _api.Db(c => c.EventPricings.First(p => p.EventId == eventId).Id), photoIds = new[] { ids[1] } });

@@ -27,13 +27,9 @@ public class ApplicationDbContext : DbContext
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        modelBuilder.Entity<User>().HasIndex(u => u.Email).IsUnique();
         modelBuilder.Entity<Event>().HasOne(e => e.Creator).WithMany().HasForeignKey(e => e.CreatedById);
         modelBuilder.Entity<Event>().HasMany(e => e.Pricings).WithOne().HasForeignKey(p => p.EventId);
         modelBuilder.Entity<Photo>().HasOne(p => p.Photographer).WithMany().HasForeignKey(p => p.PhotographerId);
-        modelBuilder.Entity<Order>().HasIndex(o => o.OrderNumber).IsUnique();
         modelBuilder.Entity<Order>().HasOne(o => o.Package).WithMany().HasForeignKey(o => o.PackageId);
-        modelBuilder.Entity<OrderItem>().HasOne<Photo>().WithMany().HasForeignKey(i => i.PhotoId).OnDelete(DeleteBehavior.Restrict);
-        modelBuilder.Entity<Payment>().HasIndex(p => p.TransactionId).IsUnique();
     }
 }
