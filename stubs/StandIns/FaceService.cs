@@ -34,9 +34,9 @@ public class FaceService
             .Build();
     }
 
-    public record DetectRequest(int PhotoId, string FilePath, int EventId);
+    public record DetectRequest(int PhotoId, string FilePath);
     public record SearchRequest(string SearchId, int EventId, string ImageBase64, string CallbackUrl);
-    public record EventFace(int PhotoId, int FaceId, string Encoding, double Confidence);
+    public record EventFace(int PhotoId, string Encoding, double Confidence);
     public record EventFaces(List<EventFace> Faces);
 
     public void Map(WebApplication app)
