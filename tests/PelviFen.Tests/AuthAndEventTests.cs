@@ -35,12 +35,14 @@ public class AuthAndEventTests
     {
         var user = _api.CreateUser(UserRole.Customer, "Old@123");
         var client = await ApiFixture.ClientAsync(_api.Factory);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PutAsJsonAsync($"/users/{user.Id}", "New@456")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await (await _api.CustomerAsync()).PutAsJsonAsync($"/users/{user.Id}", "New@456")).StatusCode);
 
-        (await client.PutAsJsonAsync($"/users/{user.Id}", "New@456")).EnsureSuccessStatusCode();
+        (await (await ApiFixture.ClientAsync(_api.Factory, user.Email, "Old@123")).PutAsJsonAsync($"/users/{user.Id}", "New@456")).EnsureSuccessStatusCode();
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/auth/login", new { email = user.Email, password = "New@456" })).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/auth/login", new { email = user.Email, password = "Old@123" })).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsJsonAsync("/users/0", "x")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await (await _api.AdminAsync()).PutAsJsonAsync("/users/0", "x")).StatusCode);
     }
 
     [Fact]

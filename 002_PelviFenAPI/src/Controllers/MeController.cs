@@ -1,4 +1,6 @@
 using BCrypt.Net;
+using System.Security.Claims;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using PelviFen.Core.Entities;
@@ -24,8 +26,12 @@ public class MeController : ControllerBase
     }
 
     [HttpPut("users/{id}")]
+    [Authorize]
     public async Task<IActionResult> UpdateUserStatus(int id, [FromBody] string password)
     {
+        // Only the user itself or an admin may set the password.
+        if (User.FindFirst(ClaimTypes.NameIdentifier)?.Value != id.ToString() && !User.IsInRole("Admin"))
+            return Forbid();
         var user = await _context.Users.FindAsync(id);
         if (user == null) return NotFound();
         user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(password);
