@@ -52,7 +52,7 @@ public class AdminSeeder : IHostedService
                 var adminUser = new User
                 {
                     Email = "admin@photo-shop.example",
-                    PasswordHash = BCrypt.Net.BCrypt.HashPassword("CHANGE_ME_ADMIN_PASSWORD"),
+                    PasswordHash = BCrypt.Net.BCrypt.HashPassword(_serviceProvider.GetRequiredService<IConfiguration>()["Admin:Password"]),
                     Role = UserRole.Admin,
                     FirstName = "System",
                     LastName = "Administrator",
@@ -67,8 +67,8 @@ public class AdminSeeder : IHostedService
                 await context.SaveChangesAsync();
 
                 _logger.LogInformation($"Admin user created: {adminUser.Email}");
-                // The seeded hash comes from a fixed literal, so every fresh database starts with
-                // the same admin password until it is changed.
+                // The seeded hash comes from the Admin:Password setting, so every fresh database
+                // starts with that password until it is changed.
                 _logger.LogWarning("⚠️ DEFAULT ADMIN PASSWORD IN USE - CHANGE THIS IMMEDIATELY!");
             }
 
