@@ -136,14 +136,17 @@ public class ApiFixture : IDisposable
         return form;
     }
 
-    /// <summary>Uploads pictures as the photographer and answers their ids.</summary>
+    /// <summary>Uploads pictures as the photographer and answers their ids; with autoApprove the admin approves them.</summary>
     public async Task<List<int>> UploadAsync(int eventId, bool autoApprove, params int[] seeds)
     {
         var photographer = await PhotographerAsync();
         var response = await photographer.PostAsync("/api/photo/upload",
             UploadForm(eventId, autoApprove, seeds.Select(s => ($"p{s}.jpg", "image/jpeg", Picture(s))).ToArray()));
         var body = await response.Content.ReadFromJsonAsync<JsonElement>();
-        return body.GetProperty("uploaded").EnumerateArray().Select(p => p.GetProperty("photoId").GetInt32()).ToList();
+        var ids = body.GetProperty("uploaded").EnumerateArray().Select(p => p.GetProperty("photoId").GetInt32()).ToList();
+        var admin = autoApprove ? await AdminAsync() : null;
+        foreach (var id in ids.Where(_ => autoApprove)) (await admin!.PostAsync($"/api/photo/{id}/approve", null)).EnsureSuccessStatusCode();
+        return ids;
     }
 
     public static async Task WaitUntil(Func<bool> condition, int seconds = 30)

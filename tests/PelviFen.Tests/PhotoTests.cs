@@ -157,9 +157,12 @@ public class PhotoTests
     public async Task ApproveAndRejectMoveTheEventCounts()
     {
         var eventId = await _api.CreateEventAsync("Preparing");
-        var id = (await _api.UploadAsync(eventId, false, 27))[0];
+        // A photographer's auto-approve flag leaves the photo for the admin.
+        var upload = await (await _api.PhotographerAsync()).PostAsync("/api/photo/upload", ApiFixture.UploadForm(eventId, true, ("p27.jpg", "image/jpeg", ApiFixture.Picture(27))));
+        var id = (await upload.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("uploaded")[0].GetProperty("photoId").GetInt32();
         var admin = await _api.AdminAsync();
         (int, int) Counts() => _api.Db(c => { var e = c.Events.Find(eventId)!; return (e.ApprovedPhotos, e.RejectedPhotos); });
+        Assert.Equal((ApprovalStatus.Pending, (0, 0)), (Photo(id).ApprovalStatus, Counts()));
 
         (await admin.PostAsync($"/api/photo/{id}/approve", null)).EnsureSuccessStatusCode();
         Assert.Equal((1, 0), Counts());

@@ -60,6 +60,8 @@ public class PhotoController : ControllerBase
             return BadRequest(new { error = "Event is closed for uploads" });
 
         var userId = int.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "0");
+        // Approval is an admin's step: a photographer's auto-approve flag leaves the photos pending.
+        var autoApprove = dto.AutoApprove && User.IsInRole("Admin");
         var uploadedPhotos = new List<PhotoUploadResult>();
         var failedUploads = new List<PhotoUploadError>();
 
@@ -125,10 +127,10 @@ public class PhotoController : ControllerBase
                         ThumbnailStatus = PelviFen.Shared.Enums.ProcessingStatus.Pending,
                         WatermarkStatus = PelviFen.Shared.Enums.ProcessingStatus.Pending,
                         FaceDetectionStatus = PelviFen.Shared.Enums.ProcessingStatus.Pending,
-                        ApprovalStatus = dto.AutoApprove ? PelviFen.Shared.Enums.ApprovalStatus.Approved : PelviFen.Shared.Enums.ApprovalStatus.Pending,
+                        ApprovalStatus = autoApprove ? PelviFen.Shared.Enums.ApprovalStatus.Approved : PelviFen.Shared.Enums.ApprovalStatus.Pending,
                         
                         UploadedAt = DateTime.UtcNow,
-                        ApprovedAt = dto.AutoApprove ? DateTime.UtcNow : null
+                        ApprovedAt = autoApprove ? DateTime.UtcNow : null
                     };
 
                     _context.Photos.Add(photo);
@@ -142,7 +144,7 @@ public class PhotoController : ControllerBase
                         Metadata = new Dictionary<string, object>
                         {
                             ["Priority"] = dto.Priority ?? "normal",
-                            ["AutoApprove"] = dto.AutoApprove
+                            ["AutoApprove"] = autoApprove
                         }
                     });
 
@@ -161,6 +163,9 @@ public class PhotoController : ControllerBase
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Failed to upload {file.FileName}");
+                // A photo that failed to save must not be saved again with the next one.
+                foreach (var failed in _context.ChangeTracker.Entries<Photo>().Where(e => e.State == EntityState.Added).ToList())
+                    failed.State = EntityState.Detached;
                 failedUploads.Add(new PhotoUploadError
                 {
                     Filename = file.FileName,
@@ -171,7 +176,7 @@ public class PhotoController : ControllerBase
 
         // Mise à jour des stats de l'événement
         eventEntity.TotalPhotos += uploadedPhotos.Count;
-        if (dto.AutoApprove)
+        if (autoApprove)
         {
             eventEntity.ApprovedPhotos += uploadedPhotos.Count;
         }
@@ -561,7 +566,7 @@ public class PhotoController : ControllerBase
     private string GenerateUniqueFileName(string originalFileName)
     {
         var extension = Path.GetExtension(originalFileName);
-        var uniqueId = DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "_" + new Random().Next(1000, 9999);
+        var uniqueId = DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "_" + Guid.NewGuid().ToString("N");
         return $"{uniqueId}{extension}";
     }
 
@@ -619,7 +624,7 @@ public class PhotoController : ControllerBase
     {
         try
         {
-            var sourceStream = await _storageService.GetFileStreamAsync(photo.FilePath);
+            using var sourceStream = await _storageService.GetFileStreamAsync(photo.FilePath);
             using var image = await Image.LoadAsync(sourceStream);
 
             var dimensions = size.ToLower() switch
