@@ -55,6 +55,11 @@ public class BackgroundAndHealthTests
         Assert.All(new[] { tooFew, salesOn }, id => Assert.Equal(EventStatus.Preparing, Load(id).Status));
         Assert.Equal(EventStatus.Draft, Load(draft).Status);
         Assert.Equal(0, Load(archived).TotalPhotos);
+
+        // A mail server that can't be reached does not keep the event from going live or the counts from updating.
+        var unmailed = Event(EventStatus.Preparing, false, 50, 1);
+        using (ApiFixture.StartHost(("Smtp:Port", "9")))
+            await ApiFixture.WaitUntil(() => (Load(unmailed).Status, Load(unmailed).TotalPhotos) == (EventStatus.Live, 51));
         var mailLog = Path.Combine(Environment.GetEnvironmentVariable("PELVIFEN_LOGS") ?? "/tmp/pelvifen", "smtp.log");
         await ApiFixture.WaitUntil(() => File.ReadAllText(mailLog).Contains($"Subject: {Load(ready).Name} is now live"), 10);
     }

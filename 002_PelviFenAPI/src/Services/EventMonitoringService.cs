@@ -73,21 +73,28 @@ public class EventMonitoringService : BackgroundService
 
             // Notifications and emails go out before SaveChangesAsync; if saving fails, the events
             // stay Preparing and the next cycle sends them again.
-            await notificationService.NotifyEventGoLive(eventItem);
+            try
+            {
+                await notificationService.NotifyEventGoLive(eventItem);
 
-            // ส่ง email แจ้งลูกค้า
-            var customerEmails = await context.Users
-                .Where(u => u.Role == UserRole.Customer && u.EmailVerified)
-                .Select(u => u.Email)
-                .ToListAsync();
+                // ส่ง email แจ้งลูกค้า
+                var customerEmails = await context.Users
+                    .Where(u => u.Role == UserRole.Customer && u.EmailVerified)
+                    .Select(u => u.Email)
+                    .ToListAsync();
 
-            await emailService.SendEventGoLiveAsync(customerEmails, eventItem);
+                await emailService.SendEventGoLiveAsync(customerEmails, eventItem);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, $"Failed to announce event {eventItem.Id} going live");
+            }
 
             _logger.LogInformation($"Event {eventItem.Id} - {eventItem.Name} is now live");
         }
 
-        // Saves once for all events, so a failure in any notify or email call drops the status
-        // changes of the whole batch.
+        // Saves once for all events; a failed notify or email call is logged and does not stop the
+        // event going live.
         if (eventsToGoLive.Any())
         {
             await context.SaveChangesAsync();
