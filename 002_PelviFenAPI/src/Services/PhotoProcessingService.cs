@@ -55,7 +55,15 @@ namespace PelviFen.API.Services
  catch(Exception ex)
  {
  _logger.LogError(ex,$"Worker {workerId} failed to process photo {task.PhotoId}");
+ // A failure while recording the failure must not end the worker.
+ try
+ {
  await HandleProcessingError(task,ex);
+ }
+ catch(Exception handlerEx)
+ {
+ _logger.LogError(handlerEx,$"Worker {workerId} failed to record the failure of photo {task.PhotoId}");
+ }
  }
  }
  _logger.LogInformation($"Worker {workerId} stopped");
@@ -113,7 +121,7 @@ namespace PelviFen.API.Services
  photo.ThumbnailStatus=ProcessingStatus.Processing;
  await context.SaveChangesAsync();
  // tai anh xuong
- var originalStream=await storageService.GetFileStreamAsync(photo.FilePath);
+ using var originalStream=await storageService.GetFileStreamAsync(photo.FilePath);
  var sizes=new[]
  {
  (150,150,"small"),
@@ -149,7 +157,7 @@ namespace PelviFen.API.Services
  photo.WatermarkStatus=ProcessingStatus.Processing;
  await context.SaveChangesAsync();
  // tai anh goc
- var originalStream=await storageService.GetFileStreamAsync(photo.FilePath);
+ using var originalStream=await storageService.GetFileStreamAsync(photo.FilePath);
  using var image=await Image.LoadAsync(originalStream);
  // A half-transparent white band across the middle fifth marks the preview.
  using var band=new Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(image.Width,Math.Max(1,image.Height/5),Color.White);
