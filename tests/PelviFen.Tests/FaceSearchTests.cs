@@ -43,8 +43,8 @@ public class FaceSearchTests
     [Fact]
     public async Task SearchIsProcessingUntilResultsArriveAndBadRequestsAreRefused()
     {
-        // No AI service behind this host: the test plays its part.
-        using var host = ApiFixture.StartHost(("AiService:BaseUrl", "http://127.0.0.1:9"));
+        // The AI stand-in can't call back to this test-server host: the test plays its part.
+        using var host = ApiFixture.StartHost();
         var client = await ApiFixture.ClientAsync(host);
         var eventId = await _api.CreateEventAsync("Live");
         var picture = ApiFixture.Picture(64, png: true);

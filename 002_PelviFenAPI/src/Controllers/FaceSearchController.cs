@@ -64,7 +64,8 @@ public class FaceSearchController : ControllerBase
         );
 
         // Forward to AI service for processing
-        await SendToAIProcessing(searchId, dto.EventId, dto.Image);
+        if (!await SendToAIProcessing(searchId, dto.EventId, dto.Image))
+            return StatusCode(502, new { error = "Face search service unavailable" });
 
         _logger.LogInformation($"Face search initiated: {searchId} for event {dto.EventId}");
 
@@ -223,7 +224,7 @@ public class FaceSearchController : ControllerBase
         return Ok(new { success = true });
     }
 
-    private async Task SendToAIProcessing(string searchId, int eventId, IFormFile image)
+    private async Task<bool> SendToAIProcessing(string searchId, int eventId, IFormFile image)
     {
         try
         {
@@ -254,10 +255,12 @@ public class FaceSearchController : ControllerBase
             {
                 _logger.LogError($"Failed to send to AI processing: {response.StatusCode}");
             }
+            return response.IsSuccessStatusCode;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error sending to AI processing");
+            return false;
         }
     }
 }
