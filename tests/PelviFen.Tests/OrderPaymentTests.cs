@@ -99,7 +99,7 @@ public class OrderPaymentTests
 
         var (_, unpaidOrder, unpaid, _) = await PendingPaymentAsync(48);
         (await Webhook(unpaid)).EnsureSuccessStatusCode();
-        Assert.Equal(PaymentStatus.Failed, _api.Db(c => c.Payments.Single(p => p.TransactionId == unpaid)).Status);
+        Assert.Equal(PaymentStatus.Pending, _api.Db(c => c.Payments.Single(p => p.TransactionId == unpaid)).Status);
         Assert.Equal(PaymentStatus.Pending, Order(unpaidOrder).PaymentStatus);
 
         var (_, paidOrder, paid, _) = await PendingPaymentAsync(49);

@@ -198,6 +198,9 @@ public class PaymentController : ControllerBase
                 }
 
                 paymentStatus = confirmedStatus;
+                // Pending is not final, and a completed payment stays completed.
+                if (paymentStatus == "pending" || payment.Status == PaymentStatus.Completed)
+                    return Ok(new { result = 1 });
                 payment.Status = paymentStatus == "completed" ? PaymentStatus.Completed : PaymentStatus.Failed;
                 payment.ProcessedAt = DateTime.UtcNow;
 
