@@ -35,9 +35,10 @@ public class SystemMonitorService : BackgroundService
             await SendStartupNotification();
 
             // ✅ Gestion de l'arrêt
-            _lifetime.ApplicationStopping.Register(async () =>
+            // The callback blocks until the notification is sent, so the host waits for it.
+            _lifetime.ApplicationStopping.Register(() =>
             {
-                await SendShutdownNotification();
+                SendShutdownNotification().GetAwaiter().GetResult();
             });
 
             // ✅ Maintenir le service en vie
