@@ -144,8 +144,11 @@ public class ApiFixture : IDisposable
             UploadForm(eventId, autoApprove, seeds.Select(s => ($"p{s}.jpg", "image/jpeg", Picture(s))).ToArray()));
         var body = await response.Content.ReadFromJsonAsync<JsonElement>();
         var ids = body.GetProperty("uploaded").EnumerateArray().Select(p => p.GetProperty("photoId").GetInt32()).ToList();
-        var admin = autoApprove ? await AdminAsync() : null;
-        foreach (var id in ids.Where(_ => autoApprove)) (await admin!.PostAsync($"/api/photo/{id}/approve", null)).EnsureSuccessStatusCode();
+        if (autoApprove)
+        {
+            var admin = await AdminAsync();
+            foreach (var id in ids) (await admin.PostAsync($"/api/photo/{id}/approve", null)).EnsureSuccessStatusCode();
+        }
         return ids;
     }
 
