@@ -10,8 +10,11 @@ mkdir -p "$logs"
 port_open() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 wait_port() { for _ in $(seq 1 60); do port_open "$1" && return 0; sleep 0.5; done; echo "services: nothing answers on port $1" >&2; return 1; }
 
-# PostgreSQL 15: role and database pelvifen
-pg_ctlcluster 15 main start >/dev/null 2>&1 || true
+# PostgreSQL (a new machine may have only the client): role and database pelvifen
+if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
+fi
+pg_lsclusters -h | while read -r version cluster _; do pg_ctlcluster "$version" "$cluster" start >/dev/null 2>&1 || true; done
 wait_port 5432
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='pelvifen'\"" | grep -q 1 \
   || su postgres -c "psql -c \"CREATE ROLE pelvifen LOGIN PASSWORD 'pelvifen'\""
