@@ -121,7 +121,7 @@ public class OrderPaymentTests
         _api.Db(c => c.Payments.Single(p => p.TransactionId == overdue).ExpireAt = DateTime.Now.AddMinutes(-1));
         await MarkPaidAtGatewayAsync(transactionId);
 
-        await ApiFixture.WaitUntil(() => Order(orderId).PaymentStatus == PaymentStatus.Completed, 40);
+        await ApiFixture.WaitUntil(() => Order(orderId).PaymentStatus == PaymentStatus.Completed && Order(overdueOrder).PaymentStatus == PaymentStatus.Expired, 40);
         Assert.Equal(transactionId, (await received.Task.WaitAsync(TimeSpan.FromSeconds(5))).GetProperty("transactionId").GetString());
         Assert.Equal(PaymentStatus.Completed, _api.Db(c => c.Payments.Single(p => p.TransactionId == transactionId)).Status);
         Assert.Equal(PaymentStatus.Expired, _api.Db(c => c.Payments.Single(p => p.TransactionId == overdue)).Status);
