@@ -27,7 +27,7 @@ public class MeController : ControllerBase
 
     [HttpPut("users/{id}")]
     [Authorize]
-    public async Task<IActionResult> UpdateUserStatus(int id, [FromBody] string password)
+    public async Task<IActionResult> UpdateUserPassword(int id, [FromBody] string password)
     {
         // Only the user itself or an admin may set the password.
         if (User.FindFirst(ClaimTypes.NameIdentifier)?.Value != id.ToString() && !User.IsInRole("Admin"))
